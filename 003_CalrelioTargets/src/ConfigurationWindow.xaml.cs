@@ -6,7 +6,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Calrelio.IO;
 using Calrelio.Registration;
-using Calrelio.Targets.Properties;
 using Calrelio.Targets.Views;
 
 namespace Calrelio.Targets
@@ -56,6 +55,30 @@ namespace Calrelio.Targets
 			// Bindings in the XAML resolve only once DataContext is set here, so every property
 			// assigned below reaches the controls through change notification.
 			this.DataContext = this;
+			// get list of COM ports
+			string[] ports = SerialPort.GetPortNames();
+			// Only ports present when the window loads are listed. A device saved with a port
+			// missing now finds no index in SetSelectedValues.
+			this.PortList = new ObservableCollection<string>(ports);
+
+			// make list of allowed baud rates to be shown in a combobox list
+			int[] baudRateList = new int[] { 300, 600, 1200, 2400, 4800, 9600, 14400, 28800, 38400, 57600, 115200 };
+			this.BaudList = new ObservableCollection<int>(baudRateList);
+
+			// make list of allowed data bit values to be shown in a combobox list
+			int[] dataBitList = new int[] { 7, 8 };
+			this.DataBitsList = new ObservableCollection<int>(dataBitList);
+
+			// make list of allowed Parity values to be shown in a combobox list
+			string[] parityList = Enum.GetNames(typeof(Parity));
+			// Names are listed in the enum's declaration order. GetSelectedValues turns the chosen
+			// name back into the enum with Enum.Parse, so the list must hold the exact enum names.
+			this.ParityList = new ObservableCollection<string>(parityList);
+
+			// make list of allowed StopBits values to be shown in a combobox list
+			string[] stopBitList = Enum.GetNames(typeof(StopBits));
+			this.StopBitsList = new ObservableCollection<string>(stopBitList);
+
 			if (! string.IsNullOrWhiteSpace(_preselectedDeviceName))
 			{
 				// Names are matched ignoring case, as in addDevice_Click, which rejects a name
@@ -83,30 +106,6 @@ namespace Calrelio.Targets
 					SelectedDevice = DeviceList[0];
 				}
 			}
-
-			// get list of COM ports
-			string[] ports = SerialPort.GetPortNames();
-			// Only ports present when the window loads are listed. A device saved with a port
-			// missing now finds no index in SetSelectedValues.
-			this.PortList = new ObservableCollection<string>(ports);
-
-			// make list of allowed baud rates to be shown in a combobox list
-			int[] baudRateList = new int[] { 300, 600, 1200, 2400, 4800, 9600, 14400, 28800, 38400, 57600, 115200 };
-			this.BaudList = new ObservableCollection<int>(baudRateList);
-
-			// make list of allowed data bit values to be shown in a combobox list
-			int[] dataBitList = new int[] { 7, 8 };
-			this.DataBitsList = new ObservableCollection<int>(dataBitList);
-
-			// make list of allowed Parity values to be shown in a combobox list
-			string[] parityList = Enum.GetNames(typeof(Parity));
-			// Names are listed in the enum's declaration order. GetSelectedValues turns the chosen
-			// name back into the enum with Enum.Parse, so the list must hold the exact enum names.
-			this.ParityList = new ObservableCollection<string>(parityList);
-
-			// make list of allowed StopBits values to be shown in a combobox list
-			string[] stopBitList = Enum.GetNames(typeof(StopBits));
-			this.StopBitsList = new ObservableCollection<string>(stopBitList);
 
 			// Must run after all option lists are built, because SetSelectedValues looks up
 			// indices in them.
