@@ -803,51 +803,51 @@ namespace Calrelio.Targets
                 // record still yields a Device with its remaining fields at their defaults.
                 // Enum.Parse throws on a name that is not a Parity or StopBits member, which
                 // abandons the rest of the file.
-                while(br.PeekChar() >= 0)
+                while(br.BaseStream.Position < br.BaseStream.Length)
                 {
                     Device d = new Device();
 
-                    if(br.PeekChar() >= 0)
+                    if(br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.Name = br.ReadString();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.IsSerial = br.ReadBoolean();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.PortName = br.ReadString();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.Baud = br.ReadInt32();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.DataBits = br.ReadInt32();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.Parity = (Parity) Enum.Parse(typeof(Parity), br.ReadString());
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.StopBits = (StopBits)Enum.Parse(typeof(StopBits), br.ReadString());
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.IpAddress = br.ReadString();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         d.Port = br.ReadInt32();
                     }
@@ -937,21 +937,21 @@ namespace Calrelio.Targets
                 br = new BinaryReader(new FileStream(filename, FileMode.Open, FileAccess.Read, FileShare.None),
                                       System.Text.Encoding.Unicode);
 
-                while (br.PeekChar() >= 0)
+                while (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     Preset p = new Preset();
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         p.Description = br.ReadString();
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         p.LowerLimit = br.ReadSingle() ;
                     }
 
-                    if (br.PeekChar() >= 0)
+                    if (br.BaseStream.Position < br.BaseStream.Length)
                     {
                         p.UpperLimit = br.ReadSingle();
                     }
@@ -1051,32 +1051,32 @@ namespace Calrelio.Targets
                                       System.Text.Encoding.Unicode);
 
                 // A short file leaves the later fields at their Configuration defaults.
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.MenuBand = br.ReadInt32();
                 }
 
-                if(br.PeekChar() >= 0)
+                if(br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.MenuIndex = br.ReadInt32();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.ConfigBand = br.ReadInt32();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.ConfigIndex = br.ReadInt32();
                 }
 
-                if(br.PeekChar() >= 0)
+                if(br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.ActionBand = br.ReadInt32();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     c.ActionIndex = br.ReadInt32();
                 }
@@ -1745,32 +1745,32 @@ namespace Calrelio.Targets
 
                 // Six strings in the order SaveRegistration writes them. A short file leaves the
                 // later fields at their defaults.
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.Key = br.ReadString();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.SalesOrder = br.ReadString();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.StationId = br.ReadString();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.Facility = br.ReadString();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.City = br.ReadString();
                 }
 
-                if (br.PeekChar() >= 0)
+                if (br.BaseStream.Position < br.BaseStream.Length)
                 {
                     reg.State = br.ReadString();
                 }
