@@ -23,9 +23,10 @@ namespace Calrelio.IO
         bool _shutdownThread = false;
         /// <summary>
         /// Captured when the instance is constructed, so DataReceived and forced disconnects are
-        /// posted to that thread's context instead of being raised on the worker.
+        /// posted to that thread's context instead of being raised on the worker. A thread with no
+        /// context gets the default one, which posts to the thread pool.
         /// </summary>
-        SynchronizationContext _context = SynchronizationContext.Current;
+        SynchronizationContext _context = SynchronizationContext.Current ?? new SynchronizationContext();
         // Buffer handling variables
         object _readBufferCritSection = new object();
         object _writeBufferCritSection = new object();
@@ -145,8 +146,8 @@ namespace Calrelio.IO
             {
                 try
                 {
-                    // Any failure from construction or Open lands in the catch, which clears the
-                    // field so a later Connect starts over.
+                    // Any failure from construction or Open lands in the catch, which closes the
+                    // port and clears the field so a later Connect starts over.
                     _serialPort = new SerialPort(Settings.Port, Settings.Baud, Settings.Parity, Settings.DataBits, Settings.StopBits);
                     _serialPort.Handshake = Settings.Handshake;
                     _serialPort.Open();
@@ -155,14 +156,17 @@ namespace Calrelio.IO
                 }
                 catch (Exception e)
                 {
+                    if (_serialPort != null)
+                        _serialPort.Close();
                     _serialPort = null;
                     throw e;
                 }
             }
-            // if we've been stopped, restart the thread.
-            else if (_workThread.ThreadState != ThreadState.Running || _workThread.ThreadState != ThreadState.Suspended)
+            // if we've been stopped, restart the thread on a new one.
+            else if (!_workThread.IsAlive)
             {
                 // Ensure the work thread is running
+                _workThread = new Thread(new ParameterizedThreadStart(WorkThread));
                 _workThread.Start();
             }
 
@@ -202,6 +206,10 @@ namespace Calrelio.IO
             {
                 _workThread.Abort();
             }
+            // A thread runs only once, so a fresh one waits for the next Connect, as the
+            // constructor's did, with the flag cleared for it.
+            _shutdownThread = false;
+            _workThread = new Thread(new ParameterizedThreadStart(WorkThread));
             // Kill the connection
             _serialPort.Close();
             // Clearing the field makes the next Connect build and open a fresh port.

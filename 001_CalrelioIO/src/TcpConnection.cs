@@ -23,9 +23,10 @@ namespace Calrelio.IO
         bool _shutdownThread = false;
         /// <summary>
         /// Captured at construction, so events and forced disconnects are posted to the
-        /// constructing thread's context, not raised on the worker.
+        /// constructing thread's context, not raised on the worker. A thread with no context gets
+        /// the default one, which posts to the thread pool.
         /// </summary>
-        SynchronizationContext _context = SynchronizationContext.Current;
+        SynchronizationContext _context = SynchronizationContext.Current ?? new SynchronizationContext();
         // Buffer handling variables
         object _readBufferCritSection = new object();
         object _writeBufferCritSection = new object();
@@ -145,8 +146,8 @@ namespace Calrelio.IO
                 try
                 {
                     // An IPv4 stream socket, so Settings.Destination must be an IPv4 endpoint.
-                    // Socket.Connect blocks until connected or throws into the catch, which clears
-                    // the field for a later retry.
+                    // Socket.Connect blocks until connected or throws into the catch, which closes
+                    // the socket and clears the field for a later retry.
                     _sock = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     _sock.Connect(Settings.Destination);
                     // Start up the processing thread
@@ -154,14 +155,17 @@ namespace Calrelio.IO
                 }
                 catch (Exception e)
                 {
+                    if (_sock != null)
+                        _sock.Close();
                     _sock = null;
                     throw e;
                 }
             }
-            // if we've been stopped, restart the thread.
-            else if (_workThread.ThreadState != ThreadState.Running || _workThread.ThreadState != ThreadState.Suspended)
+            // if we've been stopped, restart the thread on a new one.
+            else if (!_workThread.IsAlive)
             {
                 // Ensure the work thread is running
+                _workThread = new Thread(new ParameterizedThreadStart(WorkThread));
                 _workThread.Start();
             }
 
@@ -200,12 +204,17 @@ namespace Calrelio.IO
             {
                 _workThread.Abort();
             }
+            // A thread runs only once, so a fresh one waits for the next Connect, as the
+            // constructor's did, with the flag cleared for it.
+            _shutdownThread = false;
+            _workThread = new Thread(new ParameterizedThreadStart(WorkThread));
             // Kill the connection
             _sock.Shutdown(SocketShutdown.Both);
             // Shutdown first stops sending and receiving in both directions. Disconnect(false)
-            // means this socket cannot be reconnected, so the field is cleared and Connect creates
-            // a new one.
+            // means this socket cannot be reconnected, so it is closed, the field is cleared and
+            // Connect creates a new one.
             _sock.Disconnect(false);
+            _sock.Close();
             _sock = null;
             IsConnected = false;
             return IsConnected;

@@ -26,13 +26,12 @@ namespace Calrelio.IO
         {
             IPAddress i;
             
-            // When the string does not parse, neither field is set: Address stays null and Port
-            // stays zero, which makes Destination throw.
+            // When the string does not parse, Address stays null, which makes Destination throw.
             if(IPAddress.TryParse(address, out i))
             {
                 Address = i;
-                Port    = port;
             }
+            Port    = port;
         }
         #endregion
         

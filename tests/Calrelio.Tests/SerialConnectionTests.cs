@@ -3,6 +3,7 @@ using System.IO;
 using System.IO.Ports;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using Calrelio.IO;
 using Microsoft.Win32.SafeHandles;
@@ -15,26 +16,42 @@ namespace Calrelio.Tests
         [DllImport("libc", SetLastError = true)]
         private static extern int openpty(out int master, out int slave, byte[] name, IntPtr termios, IntPtr winsize);
 
+        /// <summary>
+        /// Opens a pseudo-terminal pair: the device end as a stream, the port end by its name.
+        /// </summary>
+        private static SerialConnectionSettings OpenPseudoTerminal(out FileStream device, out SafeFileHandle slave)
+        {
+            byte[] name = new byte[128];
+            Assert.Equal(0, openpty(out int master, out int slaveFd, name, IntPtr.Zero, IntPtr.Zero));
+            device = new FileStream(new SafeFileHandle((IntPtr)master, true), FileAccess.ReadWrite, 1);
+            slave = new SafeFileHandle((IntPtr)slaveFd, true);
+            return new SerialConnectionSettings(Encoding.ASCII.GetString(name).TrimEnd('\0'), 9600, 8, Parity.None, StopBits.One);
+        }
+
+        private static async Task<string> ReadExactly(FileStream device, int count)
+        {
+            byte[] buffer = new byte[count];
+            int received = 0;
+            while (received < count)
+            {
+                received += await device.ReadAsync(buffer, received, count - received).WaitAsync(TimeSpan.FromSeconds(5));
+            }
+            return Encoding.ASCII.GetString(buffer);
+        }
+
         [Fact]
         public async Task PollModeCarriesBytesBothWaysOverAPseudoTerminal()
         {
-            byte[] name = new byte[128];
-            Assert.Equal(0, openpty(out int master, out int slave, name, IntPtr.Zero, IntPtr.Zero));
-            string portName = Encoding.ASCII.GetString(name).TrimEnd('\0');
-            using (FileStream device = new FileStream(new SafeFileHandle((IntPtr)master, true), FileAccess.ReadWrite, 1))
-            using (new SafeFileHandle((IntPtr)slave, true))
+            SerialConnectionSettings settings = OpenPseudoTerminal(out FileStream device, out SafeFileHandle slave);
+            using (device)
+            using (slave)
             {
-                SerialConnection connection = new SerialConnection(new SerialConnectionSettings(portName, 9600, 8, Parity.None, StopBits.One), true);
+                SerialConnection connection = new SerialConnection(settings, true);
+                Assert.True(connection.Connect());
                 Assert.True(connection.Connect());
 
                 connection.Write("\nXi1\r", Encoding.ASCII.GetEncoder());
-                byte[] buffer = new byte[5];
-                int received = 0;
-                while (received < 5)
-                {
-                    received += await device.ReadAsync(buffer, received, 5 - received).WaitAsync(TimeSpan.FromSeconds(5));
-                }
-                Assert.Equal("\nXi1\r", Encoding.ASCII.GetString(buffer));
+                Assert.Equal("\nXi1\r", await ReadExactly(device, 5));
 
                 device.Write(Encoding.ASCII.GetBytes("\n?\r"), 0, 3);
                 device.Flush();
@@ -43,6 +60,39 @@ namespace Calrelio.Tests
 
                 connection.Disconnect();
                 Assert.False(connection.IsConnected);
+
+                // The same instance connects again after a Disconnect, with a running worker.
+                Assert.True(connection.Connect());
+                connection.Write("\nXi2\r", Encoding.ASCII.GetEncoder());
+                Assert.Equal("\nXi2\r", await ReadExactly(device, 5));
+                connection.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void EventModeRaisesDataReceivedOnAThreadWithNoContext()
+        {
+            SynchronizationContext previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            SerialConnectionSettings settings = OpenPseudoTerminal(out FileStream device, out SafeFileHandle slave);
+            try
+            {
+                SerialConnection connection = new SerialConnection(settings);
+                byte[] received = null;
+                connection.DataReceived += (sender, e) => received = e.Data;
+
+                connection.Connect();
+                device.Write(new byte[] { 10, 73, 68, 13 }, 0, 4);
+                device.Flush();
+                Assert.True(Wait.Until(() => received != null));
+                Assert.Equal(new byte[] { 10, 73, 68, 13 }, received);
+                connection.Disconnect();
+            }
+            finally
+            {
+                device.Dispose();
+                slave.Dispose();
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
 

@@ -29,6 +29,7 @@ namespace Calrelio.Tests
             TcpConnection connection = new TcpConnection(new TcpConnectionSettings("127.0.0.1", port), true);
 
             Assert.True(connection.Connect());
+            Assert.True(connection.Connect());
             using (Socket peer = listener.AcceptSocket())
             {
                 connection.Write(new byte[] { 1, 2, 3 }, 0, 3);
@@ -46,14 +47,23 @@ namespace Calrelio.Tests
                 connection.Disconnect();
                 Assert.False(connection.IsConnected);
             }
+
+            // The same instance connects again after a Disconnect, with a running worker.
+            Assert.True(connection.Connect());
+            using (Socket peer = listener.AcceptSocket())
+            {
+                connection.Write(new byte[] { 4 }, 0, 1);
+                Assert.Equal(new byte[] { 4 }, ReceiveExactly(peer, 1));
+                connection.Disconnect();
+            }
             listener.Stop();
         }
 
         [Fact]
-        public void EventModeRaisesDataReceivedWithThePeersBytes()
+        public void EventModeRaisesDataReceivedWithThePeersBytesOnAThreadWithNoContext()
         {
             SynchronizationContext previous = SynchronizationContext.Current;
-            SynchronizationContext.SetSynchronizationContext(new SynchronizationContext());
+            SynchronizationContext.SetSynchronizationContext(null);
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
