@@ -1090,6 +1090,8 @@ namespace Calrelio.Targets
                 msg += "\r\n\r\n" + ex.Message;
 
                 MessageBox.Show(msg, "Application Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                // The defaults stand in, as with no file.
+                _config = c;
                 IsConfigDirty = true;
             }
             finally
@@ -1244,31 +1246,31 @@ namespace Calrelio.Targets
 
             Calrelio.IO.IConnection connection = null;
 
-            if (d.IsSerial)
-            {
-                connection =
-                    new Calrelio.IO.SerialConnection(new Calrelio.IO.SerialConnectionSettings
-                                                         {
-                                                             Port = d.PortName,
-                                                             Baud = d.Baud,
-                                                             DataBits = d.DataBits,
-                                                             Parity = d.Parity,
-                                                             StopBits = d.StopBits,
-                                                             Handshake = Handshake.None
-                                                         }, true);
-            }
-            else
-            {
-                connection =
-                    new Calrelio.IO.TcpConnection(new Calrelio.IO.TcpConnectionSettings
-                    {
-                        Address = IPAddress.Parse(d.IpAddress),
-                        Port = d.Port
-                    }, true);      
-              }
-
             try
             {
+                if (d.IsSerial)
+                {
+                    connection =
+                        new Calrelio.IO.SerialConnection(new Calrelio.IO.SerialConnectionSettings
+                                                             {
+                                                                 Port = d.PortName,
+                                                                 Baud = d.Baud,
+                                                                 DataBits = d.DataBits,
+                                                                 Parity = d.Parity,
+                                                                 StopBits = d.StopBits,
+                                                                 Handshake = Handshake.None
+                                                             }, true);
+                }
+                else
+                {
+                    connection =
+                        new Calrelio.IO.TcpConnection(new Calrelio.IO.TcpConnectionSettings
+                        {
+                            Address = IPAddress.Parse(d.IpAddress),
+                            Port = d.Port
+                        }, true);      
+                  }
+
                 connection.Connect();
                 // A fixed one-second pause comes after connecting and before the first write.
                 Thread.Sleep(1000);
@@ -1287,8 +1289,9 @@ namespace Calrelio.Targets
                 // send order.
                 foreach(Preset prest in PresetOrderedOrdinalList)
                 {
-                    // With ordinal 2, lower 1.5 and upper 2.25 this sends "\nXl2,1.5,2.25\r".
-                    byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(writeString,
+                    // With ordinal 2, lower 1.5 and upper 2.25 this sends "\nXl2,1.5,2.25\r", in any
+                    // culture, since commas separate the fields.
+                    byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, writeString,
                                                                            prest.Ordinal, prest.LowerLimit, prest.UpperLimit));
 
                     connection.Write(burpWrite, 0, burpWrite.Length);
@@ -1375,8 +1378,9 @@ namespace Calrelio.Targets
             }
             finally
             {
-                // Connect may have thrown, so the link is closed only when it is open.
-                if(connection.IsConnected)
+                // The settings or Connect may have thrown, so the link is closed only when it
+                // exists and is open.
+                if(connection != null && connection.IsConnected)
                 {
                     connection.Disconnect();
                 }                
@@ -1505,31 +1509,31 @@ namespace Calrelio.Targets
             
             Calrelio.IO.IConnection connection = null;
 
-            if (d.IsSerial)
-            {
-                connection =
-                    new Calrelio.IO.SerialConnection(new Calrelio.IO.SerialConnectionSettings
-                    {
-                        Port = d.PortName,
-                        Baud = d.Baud,
-                        DataBits = d.DataBits,
-                        Parity = d.Parity,
-                        StopBits = d.StopBits,
-                        Handshake = Handshake.None
-                    }, true);
-            }
-            else
-            {
-                connection =
-                    new Calrelio.IO.TcpConnection(new Calrelio.IO.TcpConnectionSettings
-                    {
-                        Address = IPAddress.Parse(d.IpAddress),
-                        Port = d.Port
-                    }, true);
-            }
-
             try
             {
+                if (d.IsSerial)
+                {
+                    connection =
+                        new Calrelio.IO.SerialConnection(new Calrelio.IO.SerialConnectionSettings
+                        {
+                            Port = d.PortName,
+                            Baud = d.Baud,
+                            DataBits = d.DataBits,
+                            Parity = d.Parity,
+                            StopBits = d.StopBits,
+                            Handshake = Handshake.None
+                        }, true);
+                }
+                else
+                {
+                    connection =
+                        new Calrelio.IO.TcpConnection(new Calrelio.IO.TcpConnectionSettings
+                        {
+                            Address = IPAddress.Parse(d.IpAddress),
+                            Port = d.Port
+                        }, true);
+                }
+
                 connection.Connect();
                 Thread.Sleep(1000);
                 
@@ -1551,7 +1555,7 @@ namespace Calrelio.Targets
 
                 // This always writes into slot 1, whatever ordinal the preset has in the send
                 // list. For example, lower 1.5 and upper 2.25 give "\nXl1,1.5,2.25\r".
-                byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(message,
+                byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, message,
                                                                        prest.LowerLimit, prest.UpperLimit));
                 
                 connection.Write(burpWrite, 0, burpWrite.Length);
@@ -1630,7 +1634,7 @@ namespace Calrelio.Targets
             }
             finally
             {
-                if(connection.IsConnected)
+                if(connection != null && connection.IsConnected)
                 {
                     connection.Disconnect();
                 }
