@@ -1090,7 +1090,7 @@ namespace Calrelio.Targets
                 msg += "\r\n\r\n" + ex.Message;
 
                 MessageBox.Show(msg, "Application Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                // The defaults stand in, as with no file.
+                // What was read before the failure stands in, the defaults for the rest.
                 _config = c;
                 IsConfigDirty = true;
             }
