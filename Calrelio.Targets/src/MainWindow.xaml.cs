@@ -691,15 +691,15 @@ namespace Calrelio.Targets
                 // Device also serves as the equality comparer, and edited entries equal to no
                 // original are new or changed. The results are copied into a list first, because
                 // Except is lazy over DeviceList and the loop below modifies it.
-                IEnumerable<Device> dupdevIE = cw.DeviceList.Except(DeviceList, new Device());
-                List<Device> dupdev = new List<Device>();
+                IEnumerable<Device> changedDevicesIE = cw.DeviceList.Except(DeviceList, new Device());
+                List<Device> changedDevices = new List<Device>();
 
-                foreach(Device d in dupdevIE)
+                foreach(Device d in changedDevicesIE)
                 {
-                    dupdev.Add(d);
+                    changedDevices.Add(d);
                 }
 
-                foreach(Device d in dupdev)
+                foreach(Device d in changedDevices)
                 {
                     // Matches by name, ignoring case. SingleOrDefault throws if two existing
                     // devices share a name this way, so names must stay unique ignoring case.
@@ -1276,7 +1276,7 @@ namespace Calrelio.Targets
                 Thread.Sleep(1000);
 
                 // "not ready" message
-                string noGood = "\n?\r";
+                string notReady = "\n?\r";
 
                 // write message
                 string writeString = "\nXl{0},{1},{2}\r"; // ordinal, lower, upper
@@ -1287,21 +1287,20 @@ namespace Calrelio.Targets
                 // Presets go out in the order they were checked, not sorted by ordinal. Each
                 // message carries its own ordinal, so the slot on the device does not depend on
                 // send order.
-                foreach(Preset prest in PresetOrderedOrdinalList)
+                foreach(Preset preset in PresetOrderedOrdinalList)
                 {
                     // With ordinal 2, lower 1.5 and upper 2.25 this sends "\nXl2,1.5,2.25\r", in any
                     // culture, since commas separate the fields.
-                    byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, writeString,
-                                                                           prest.Ordinal, prest.LowerLimit, prest.UpperLimit));
+                    byte[] writeBytes = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, writeString,
+                                                                            preset.Ordinal, preset.LowerLimit, preset.UpperLimit));
 
-                    connection.Write(burpWrite, 0, burpWrite.Length);
+                    connection.Write(writeBytes, 0, writeBytes.Length);
 
                     // waiting for transfer response
-                    bool isGood = true;
+                    bool isUnacknowledged = true;
 
                     // Polls at most ten times with 100 ms sleeps, about one second per preset.
-                    // isGood stays true unless a reply starting with "\nID:" arrives, so true
-                    // after the loop means this preset was not acknowledged.
+                    // isUnacknowledged stays true unless a reply starting with "\nID:" arrives.
                     for(int i = 0; i < 10; i ++)
                     {
                         if(!connection.IsDataAvailable)
@@ -1323,10 +1322,10 @@ namespace Calrelio.Targets
                         if(responseStr.StartsWith("\nID:"))
                         {
                             // preset save recognized
-                            isGood = false;
+                            isUnacknowledged = false;
                             break;
                         }
-                        else if(responseStr == noGood)
+                        else if(responseStr == notReady)
                         {
                             // flash is busy
                             Thread.Sleep(100);
@@ -1341,9 +1340,9 @@ namespace Calrelio.Targets
 
                     // Sending stops at the first unacknowledged preset. j then holds how many were
                     // acknowledged, which gives a message such as "3 of 5 presets transferred".
-                    if(isGood)
+                    if(isUnacknowledged)
                     {
-                        // not good, break the loop
+                        // not acknowledged, break the loop
                         break;
                     }
 
@@ -1501,7 +1500,7 @@ namespace Calrelio.Targets
             }
             
             // the preset - if you can call it that
-            Preset prest = _presetOrderedDescriptionList[SelectedPresetIndex];
+            Preset preset = _presetOrderedDescriptionList[SelectedPresetIndex];
             Device d = SelectedDevice;
 
 
@@ -1538,7 +1537,7 @@ namespace Calrelio.Targets
                 Thread.Sleep(1000);
                 
                 // "not ready" message
-                string noGood = "\n?\r";
+                string notReady = "\n?\r";
 
                 // message
                 string message = "\nXl1,{0},{1}\r";
@@ -1551,17 +1550,17 @@ namespace Calrelio.Targets
                     connection.Read();
                 }
 
-                bool isGood;
+                bool isUnacknowledged;
 
                 // This always writes into slot 1, whatever ordinal the preset has in the send
                 // list. For example, lower 1.5 and upper 2.25 give "\nXl1,1.5,2.25\r".
-                byte[] burpWrite = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, message,
-                                                                       prest.LowerLimit, prest.UpperLimit));
+                byte[] writeBytes = System.Text.Encoding.ASCII.GetBytes(string.Format(System.Globalization.CultureInfo.InvariantCulture, message,
+                                                                        preset.LowerLimit, preset.UpperLimit));
                 
-                connection.Write(burpWrite, 0, burpWrite.Length);
+                connection.Write(writeBytes, 0, writeBytes.Length);
 
                 // waiting for transfer response
-                isGood = true;
+                isUnacknowledged = true;
 
                 // Up to ten polls. An empty poll waits 200 ms and a poll with data waits 100 ms,
                 // so about one to two seconds in all.
@@ -1578,15 +1577,15 @@ namespace Calrelio.Targets
                             if(responseStr.StartsWith("\nID:"))
                             {
                                 // preset save recognized, now let's activate it
-                                burpWrite = System.Text.Encoding.ASCII.GetBytes("\nXi1\r");
+                                writeBytes = System.Text.Encoding.ASCII.GetBytes("\nXi1\r");
                                 // Activation of slot 1 is sent only after the device has
                                 // acknowledged the save.
-                                connection.Write(burpWrite, 0, burpWrite.Length);
+                                connection.Write(writeBytes, 0, writeBytes.Length);
 
-                                isGood = false;
+                                isUnacknowledged = false;
                                 break;
                             }
-                            else if(responseStr == noGood)
+                            else if(responseStr == notReady)
                             {
                                 // flash is busy
                                 Thread.Sleep(100);
@@ -1608,9 +1607,7 @@ namespace Calrelio.Targets
                     }
                 }
 
-                // isGood is false only when the acknowledgement arrived, so false means success
-                // here.
-                if(!isGood)
+                if(!isUnacknowledged)
                 {
                     MessageBox.Show("Presets successfully transferred to preset-slot 1.",
                                     "Success",
