@@ -85,8 +85,7 @@ namespace Calrelio.Targets
 				// that differs only in case. So at most one match is expected here.
 				if (DeviceList.Where(x => x.Name.ToUpper() == _preselectedDeviceName.ToUpper()).Count() > 0)
 				{
-					Device deviceMatch = DeviceList.Where(x => x.Name.ToUpper() == _preselectedDeviceName.ToUpper()).SingleOrDefault();
-					SelectedDevice = deviceMatch;
+					SelectedDevice = DeviceList.Where(x => x.Name.ToUpper() == _preselectedDeviceName.ToUpper()).SingleOrDefault();
 				}
 				else
 				{
@@ -343,20 +342,11 @@ namespace Calrelio.Targets
 
 			// IndexOf gives -1 when the device's value is not in the list, for example a baud of
 			// 19200. The bound ComboBox then shows no selection.
-			int selectedIndex = this.PortList.IndexOf(device.PortName);
-			this.SelectedPortIndex = selectedIndex;
-
-			selectedIndex = this.BaudList.IndexOf(device.Baud);
-			this.SelectedBaudIndex = selectedIndex;
-
-			selectedIndex = this.DataBitsList.IndexOf(device.DataBits);
-			this.SelectedDataBitsIndex = selectedIndex;
-
-			selectedIndex = this.ParityList.IndexOf(device.Parity.ToString());
-			this.SelectedParityIndex = selectedIndex;
-
-			selectedIndex = this.StopBitsList.IndexOf(device.StopBits.ToString());
-			this.SelectedStopBitsIndex = selectedIndex;
+			this.SelectedPortIndex = this.PortList.IndexOf(device.PortName);
+			this.SelectedBaudIndex = this.BaudList.IndexOf(device.Baud);
+			this.SelectedDataBitsIndex = this.DataBitsList.IndexOf(device.DataBits);
+			this.SelectedParityIndex = this.ParityList.IndexOf(device.Parity.ToString());
+			this.SelectedStopBitsIndex = this.StopBitsList.IndexOf(device.StopBits.ToString());
 
 			this.UseSerial = device.IsSerial;
 			this.IpAddress = device.IpAddress;

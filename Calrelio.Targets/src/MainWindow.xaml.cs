@@ -760,8 +760,8 @@ namespace Calrelio.Targets
                     bw.Write(d.PortName);
                     bw.Write(d.Baud);
                     bw.Write(d.DataBits);
-                    bw.Write((d.Parity).ToString());
-                    bw.Write((d.StopBits).ToString());
+                    bw.Write(d.Parity.ToString());
+                    bw.Write(d.StopBits.ToString());
                     bw.Write(d.IpAddress);
                     bw.Write(d.Port);
                 }
