@@ -595,9 +595,9 @@ namespace Calrelio.Targets
                 return;
             }
 
-            Preset selReq = (Preset) selectionOrderGrid.SelectedItem;
+            Preset selectedPreset = (Preset) selectionOrderGrid.SelectedItem;
 
-            int origInx = selReq.Ordinal;
+            int origInx = selectedPreset.Ordinal;
 
             if(origInx == 1)
             {
@@ -617,7 +617,7 @@ namespace Calrelio.Targets
                 }
             }
 
-            selReq.Ordinal = newInx;
+            selectedPreset.Ordinal = newInx;
 
             UpdatePresetOrderedOrdinalList();
 
@@ -631,9 +631,9 @@ namespace Calrelio.Targets
                 return;
             }
 
-            Preset selReq = (Preset)selectionOrderGrid.SelectedItem;
+            Preset selectedPreset = (Preset)selectionOrderGrid.SelectedItem;
 
-            int origInx = selReq.Ordinal;
+            int origInx = selectedPreset.Ordinal;
 
             int newInx = origInx + 1;
 
@@ -657,7 +657,7 @@ namespace Calrelio.Targets
                 return;
             }
 
-            selReq.Ordinal = newInx;
+            selectedPreset.Ordinal = newInx;
 
             UpdatePresetOrderedOrdinalList();
 
